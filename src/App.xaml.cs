@@ -99,9 +99,32 @@ public partial class App : Application
         var full = ScreenCapture.CaptureFullScreen();
         var overlay = new OverlayWindow(full);
         overlay.ScreenshotCaptured += (_, cropped) => new PreviewWindow(cropped).Show();
+        overlay.VideoCaptureRequested += Overlay_VideoCaptureRequested;
         // The overlay crops before it closes, so the full capture is no longer needed then.
         overlay.Closed += (_, _) => full.Dispose();
         overlay.Show();
+    }
+
+    private async void Overlay_VideoCaptureRequested(object? sender, Rect region)
+    {
+        try
+        {
+            await ScreenRecorder.EnsureFfmpegAsync();
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(Loc.T("ffmpeg_download_error", ex.Message), Loc.T("error_title"),
+                MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
+
+        var recorder = new ScreenRecorder();
+        recorder.Start((int)region.X, (int)region.Y, (int)region.Width, (int)region.Height);
+        var window = new RecordingWindow(recorder);
+        // RecordingWindow stops the recorder before Closed is raised, so the file is finished here.
+        window.Closed += (_, _) => _tray!.ShowBalloonTip(3000, Loc.T("app_video_saved_title"),
+            Loc.T("app_video_saved_msg", recorder.OutputPath), Forms.ToolTipIcon.Info);
+        window.Show();
     }
 
     private static bool IsInStartup()

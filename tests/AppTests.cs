@@ -75,4 +75,34 @@ public class AppTests : IDisposable
         Assert.True(SettingsManager.Current.RecordAudio);
         Assert.Equal(Path.Combine(_dir, "videos"), SettingsManager.Current.RecordingFolder);
     }
+
+    // What ffmpeg -list_devices prints on standard error: a camera first, then a microphone.
+    private const string DeviceList =
+        "[dshow @ 0] \"Integrated Camera\" (video)\n[dshow @ 0]   Alternative name \"@device_pnp_x\"\n" +
+        "[dshow @ 0] \"Microphone (Realtek Audio)\" (audio)\n[dshow @ 0]   Alternative name \"@device_cm_y\"\n";
+
+    [Fact]
+    public void RecordingArgumentsCaptureTheRegionIntoTheFolderWithSoundOnlyWhenOnAndPresent()
+    {
+        var folder = Path.Combine(_dir, "videos");
+        SettingsManager.Current.RecordingFolder = folder;
+        var recorder = new ScreenRecorder();
+
+        // Audio off: the device list is not even asked for.
+        var args = recorder.BuildArguments(-1920, 8, 801, 599, () => throw new InvalidOperationException());
+        Assert.True(Directory.Exists(folder));
+        Assert.Equal(folder, Path.GetDirectoryName(recorder.OutputPath));
+        Assert.Matches(@"^recording_\d{8}_\d{6}\.mp4$", Path.GetFileName(recorder.OutputPath));
+        Assert.Contains("-f gdigrab -framerate 30 -offset_x -1920 -offset_y 8 -video_size 800x598 -i desktop", args);
+        Assert.DoesNotContain("dshow", args);
+        Assert.EndsWith($"-pix_fmt yuv420p -y \"{recorder.OutputPath}\"", args);
+
+        SettingsManager.Current.RecordAudio = true;
+        args = recorder.BuildArguments(0, 0, 1920, 1080, () => DeviceList);
+        Assert.Contains("-video_size 1920x1080 -i desktop -f dshow -i audio=\"Microphone (Realtek Audio)\" -c:a aac", args);
+
+        // Audio on but no device: the video is recorded without sound.
+        args = recorder.BuildArguments(0, 0, 1920, 1080, () => "[dshow @ 0] \"Integrated Camera\" (video)\n");
+        Assert.DoesNotContain("dshow", args);
+    }
 }
