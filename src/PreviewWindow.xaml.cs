@@ -332,20 +332,30 @@ public partial class PreviewWindow : Window
         // With no annotations the original GDI+ bitmap is written directly, skipping the WPF
         // render round trip; FilterIndex is 1-based, so 2 and 3 must match the order of entries in
         // the localized filter string.
-        if (AnnotationCanvas.Children.Count == 0)
+        try
         {
-            var format = sfd.FilterIndex switch
+            if (AnnotationCanvas.Children.Count == 0)
             {
-                2 => ImageFormat.Jpeg,
-                3 => ImageFormat.Bmp,
-                _ => ImageFormat.Png
-            };
-            _bmp.Save(sfd.FileName, format);
+                var format = sfd.FilterIndex switch
+                {
+                    2 => ImageFormat.Jpeg,
+                    3 => ImageFormat.Bmp,
+                    _ => ImageFormat.Png
+                };
+                _bmp.Save(sfd.FileName, format);
+            }
+            else
+            {
+                var src = GetAnnotatedBitmap();
+                SaveBitmapSource(src, sfd.FileName, sfd.FilterIndex);
+            }
         }
-        else
+        catch (Exception ex)
         {
-            var src = GetAnnotatedBitmap();
-            SaveBitmapSource(src, sfd.FileName, sfd.FilterIndex);
+            // A locked or read-only target must not crash the app from this async void; the
+            // window stays open so the user can pick another path.
+            MessageBox.Show(this, ex.Message, Loc.T("error_title"), MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
         }
         ShowToast(Loc.T("pv_toast_saved"));
         await System.Threading.Tasks.Task.Delay(1200);
@@ -434,15 +444,15 @@ public partial class PreviewWindow : Window
 
     private double GetDpiX()
     {
-        // Returns 1.0 when the window has no presentation source yet, which is the case while it
-        // is still being constructed, so sizing then treats the bitmap as unscaled.
+        // While the window is still being constructed it has no presentation source yet, so the
+        // system DPI is used then, which still scales the bitmap on a monitor above 100%.
         var src = PresentationSource.FromVisual(this);
-        return src?.CompositionTarget.TransformToDevice.M11 ?? 1.0;
+        return src?.CompositionTarget.TransformToDevice.M11 ?? VisualTreeHelper.GetDpi(this).DpiScaleX;
     }
 
     private double GetDpiY()
     {
         var src = PresentationSource.FromVisual(this);
-        return src?.CompositionTarget.TransformToDevice.M22 ?? 1.0;
+        return src?.CompositionTarget.TransformToDevice.M22 ?? VisualTreeHelper.GetDpi(this).DpiScaleY;
     }
 }
