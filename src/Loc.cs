@@ -134,7 +134,7 @@ public static class Loc
     /// <summary>Verilen çeviri anahtarını aktif dilde döndürür; bulunamazsa anahtarın kendisini döndürür.</summary>
     public static string T(string key)
     {
-        if (!Map.TryGetValue(key, out var pair))
+        if (!Map.TryGetValue(key, out var texts))
         {
             // A missing key comes back as the key itself, for example "ov_hint" shown literally on
             // screen.
@@ -145,9 +145,9 @@ public static class Loc
         // here.
         return Current switch
         {
-            AppLanguage.English => pair[1],
-            AppLanguage.German => pair[2],
-            _ => pair[0]
+            AppLanguage.English => texts[1],
+            AppLanguage.German => texts[2],
+            _ => texts[0]
         };
     }
 
