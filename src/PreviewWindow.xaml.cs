@@ -309,8 +309,7 @@ public partial class PreviewWindow : Window
     // ── Action methods ──
     private async void CopyImage()
     {
-        var bmp = GetAnnotatedBitmap();
-        Clipboard.SetImage(bmp);
+        Clipboard.SetImage(GetAnnotatedBitmap());
         ShowToast(Loc.T("pv_toast_copied"));
         // The window closes after the delay, so the toast shows for 1.2 seconds rather than its
         // own 2.2.
@@ -346,8 +345,7 @@ public partial class PreviewWindow : Window
             }
             else
             {
-                var src = GetAnnotatedBitmap();
-                SaveBitmapSource(src, sfd.FileName, sfd.FilterIndex);
+                SaveBitmapSource(GetAnnotatedBitmap(), sfd.FileName, sfd.FilterIndex);
             }
         }
         catch (Exception ex)
